@@ -7,6 +7,7 @@ namespace Resource.ConsoleApplication
     {
         public static void RegisterType(this ContainerBuilder builder)
         {
+            builder.RegisterApiControllers(typeof(ContainerConfig).Assembly);
         }
     }
 }

@@ -1,0 +1,4 @@
+namespace Resource.Common
+{
+    public delegate void FileUploadResult(string key);
+}

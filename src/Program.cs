@@ -1,0 +1,33 @@
+using System;
+using System.Configuration;
+using System.Threading;
+using System.Web.Http;
+using System.Web.Http.SelfHost;
+using Autofac;
+using Autofac.Integration.WebApi;
+
+namespace Resource.ConsoleApplication
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            Start();
+            Console.WriteLine("Listening on {0}", ConfigurationManager.AppSettings["Address"]);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public static HttpSelfHostServer Start()
+        {
+            var config = new HttpSelfHostConfiguration(ConfigurationManager.AppSettings["Address"]);
+            config.Routes.MapHttpRoute("Api", "api/{controller}/{action}/{id}", new { id = RouteParameter.Optional });
+            config.Routes.MapHttpRoute("Helper", "{controller}/{action}");
+            var builder = new ContainerBuilder();
+            builder.RegisterType();
+            config.DependencyResolver = new AutofacWebApiDependencyResolver(builder.Build());
+            var server = new HttpSelfHostServer(config);
+            server.OpenAsync().Wait();
+            return server;
+        }
+    }
+}
