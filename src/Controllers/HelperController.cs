@@ -60,7 +60,7 @@ namespace Resource.ConsoleApplication.Controllers
 
             if (_cache.ContainsKey("varifycode"))
             {
-                return _cache["varifycode"].ToString() == (code.Trim());
+                return _cache["varifycode"].ToString() == (code?.Trim());
             }
             return false;
         }
