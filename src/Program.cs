@@ -20,6 +20,8 @@ namespace Resource.ConsoleApplication
         public static HttpSelfHostServer Start()
         {
             var config = new HttpSelfHostConfiguration(ConfigurationManager.AppSettings["Address"]);
+            // Under Mono each waiting receive of the self-host delays the answers: keep them few.
+            config.MaxConcurrentRequests = 4;
             config.Routes.MapHttpRoute("Api", "api/{controller}/{action}/{id}", new { id = RouteParameter.Optional });
             config.Routes.MapHttpRoute("Helper", "{controller}/{action}");
             var builder = new ContainerBuilder();
