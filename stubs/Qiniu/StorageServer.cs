@@ -55,6 +55,7 @@ namespace Qiniu
         {
             var request = context.Request;
             var path = Uri.UnescapeDataString(request.Url.AbsolutePath.Substring(1));
+            var file = FilePath(path);
             var status = 200;
             object answer;
             try
@@ -63,19 +64,19 @@ namespace Qiniu
                 {
                     answer = path.StartsWith("move/") ? Move(path, request.Headers["Authorization"], out status) : Upload(request, out status);
                 }
-                else if (!File.Exists(FilePath(path)))
+                else if (!File.Exists(file))
                 {
                     status = 404;
                     answer = new { error = "Document not found" };
                 }
                 else if (request.Url.Query.Length == 0)
                 {
-                    Write(context.Response, 200, "application/octet-stream", File.ReadAllBytes(FilePath(path)));
+                    Write(context.Response, 200, "application/octet-stream", File.ReadAllBytes(file));
                     return;
                 }
                 else
                 {
-                    answer = Info(FilePath(path), request.Url.Query == "?avinfo");
+                    answer = Info(file, request.Url.Query == "?avinfo");
                 }
             }
             catch (Exception e)
