@@ -27,9 +27,20 @@ namespace Resource.ConsoleApplication
             var builder = new ContainerBuilder();
             builder.RegisterType();
             config.DependencyResolver = new AutofacWebApiDependencyResolver(builder.Build());
-            var server = new HttpSelfHostServer(config);
-            server.OpenAsync().Wait();
-            return server;
+            while (true)
+            {
+                var server = new HttpSelfHostServer(config);
+                try
+                {
+                    server.OpenAsync().Wait();
+                    return server;
+                }
+                catch (AggregateException e) when (e.InnerException is NullReferenceException)
+                {
+                    // Mono's listener may lose its first accept to a race; open anew.
+                    server.CloseAsync().Wait();
+                }
+            }
         }
     }
 }

@@ -42,7 +42,7 @@ namespace Resource.Tests
         {
             var first = Picture(10, 10);
             var second = Picture(12, 10);
-            Assert.Equal("\"single/avatar.png\"", _service.Upload("SingleFileUpload", "folder", "single/", "isHeadImg", "0", "avatar=a.png", first));
+            Assert.Equal("\"single/avatar.png\"", _service.Upload("SingleFileUpload", "avatar=a.png", first, "folder", "single/"));
             Assert.Equal(first, Download("single/avatar.png"));
             Assert.Equal("null", _service.Upload("SingleFileUpload", "folder", "single/", "isHeadImg", "0", "avatar=b.png", second));
             Assert.Equal("\"single/avatar.png\"", _service.Upload("SingleFileUpload", "folder", "single/", "isHeadImg", "1", "avatar=b.png", second));
@@ -50,9 +50,9 @@ namespace Resource.Tests
         }
 
         [Fact]
-        public void MultiFileUploadStoresEveryFileAndAnswersTheLastKey()
+        public void MultiFileUploadStoresEveryFileAndAnswersEveryKey()
         {
-            Assert.Equal("\"multi/two.png\"", _service.Upload("MultiFileUpload", "folder", "multi/", "one=a.png", Picture(1, 1), "two=b.png", Picture(2, 2)));
+            Assert.Equal("\"multi/one.png,multi/two.png\"", _service.Upload("MultiFileUpload", "folder", "multi/", "one=a.png", Picture(1, 1), "two=b.png", Picture(2, 2)));
             Assert.Equal(Picture(1, 1), Download("multi/one.png"));
         }
 
@@ -65,17 +65,17 @@ namespace Resource.Tests
         }
 
         [Fact]
-        public void InstallPackageUploadStoresTheFileUnderItsOwnName()
+        public void InstallPackageUploadStoresTheFileUnderItsFolderAndOwnName()
         {
             var package = Encoding.UTF8.GetBytes("package");
-            Assert.Equal("\"setup.apk\"", _service.Upload("InstallPackageUpload", "folder", "apps/", "version", "1.0", "file=setup.apk", package));
-            Assert.Equal(package, Download("setup.apk"));
+            Assert.Equal("\"apps/setup.1.apk\"", _service.Upload("InstallPackageUpload", "folder", "apps/", "version", "1.0", "file=setup.1.apk", package));
+            Assert.Equal(package, Download("apps/setup.1.apk"));
         }
 
         [Fact]
         public void GetUptokenGivesATokenTheStorageAcceptsOnlyForListedExtensions()
         {
-            var token = _service.Send(HttpMethod.Post, "api/File/GetUptoken", new StringContent("{\"FileName\":\"own.jpg\",\"isHeadImg\":false}", Encoding.UTF8, "application/json")).Trim('"');
+            var token = _service.Send(HttpMethod.Post, "api/File/GetUptoken", new StringContent("{\"FileName\":\"own.JPG\",\"isHeadImg\":false}", Encoding.UTF8, "application/json")).Trim('"');
             ResponseInfo info = null;
             new StorageClient(GlobalInit.UpHost).UploadStream(new MemoryStream(Picture(3, 3)), "own.jpg", token, (key, respInfo, response) => info = respInfo);
             Assert.True(info.isOk());
@@ -102,9 +102,9 @@ namespace Resource.Tests
         }
 
         [Fact]
-        public void UploadActionsAnswerAPlainPostWithoutThrowing()
+        public void UploadActionsAnswerAPlainPostWithAnEmptyString()
         {
-            Assert.Equal("\"System.Net.Http.StringContent\"", _service.Send(HttpMethod.Post, "api/File/SingleFileUpload", new StringContent("x")));
+            Assert.Equal("\"\"", _service.Send(HttpMethod.Post, "api/File/SingleFileUpload", new StringContent("x")));
         }
     }
 }

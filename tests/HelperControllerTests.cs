@@ -21,17 +21,19 @@ namespace Resource.Tests
         }
 
         [Fact]
-        public void VarifyCodeIsAJpegAndOnlyTheLastCodeChecks()
+        public void VarifyCodeIsAJpegAndEachClientsCodeChecksOnce()
         {
             var response = _service.Http.GetAsync("Helper/GetVarifyCode").Result;
             Assert.Equal("image/jpg", response.Content.Headers.ContentType.MediaType);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, response.Content.ReadAsByteArrayAsync().Result.Take(2));
             var cache = (ConcurrentDictionary<string, string>)typeof(HelperController).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var code = cache["varifycode"];
+            var code = cache[response.Headers.GetValues("Set-Cookie").First().Split('=', ';')[1]];
+            new HttpClient { BaseAddress = _service.Http.BaseAddress }.GetAsync("Helper/GetVarifyCode").Wait();
             Assert.Equal(4, code.Length);
-            Assert.Equal("true", _service.Send(HttpMethod.Get, "Helper/CheckCode?code=" + code));
             Assert.Equal("false", _service.Send(HttpMethod.Get, "Helper/CheckCode?code=" + code.Substring(1)));
             Assert.Equal("false", _service.Send(HttpMethod.Get, "Helper/CheckCode?code="));
+            Assert.Equal("true", _service.Send(HttpMethod.Get, "Helper/CheckCode?code=" + code));
+            Assert.Equal("false", _service.Send(HttpMethod.Get, "Helper/CheckCode?code=" + code));
         }
 
         [Fact]

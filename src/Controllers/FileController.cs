@@ -19,12 +19,12 @@ namespace Resource.ConsoleApplication.Controllers
     [Route("api/[controller]/[action]")]
     public class FileController : BaseController
     {
+        private static readonly Lazy<HttpClient> _lazy = new Lazy<HttpClient>(() => new HttpClient());
         private readonly HttpClient _http;
 
         public FileController()
         {
-            var lazy = new Lazy<HttpClient>(() => new HttpClient());
-            _http = lazy.Value;
+            _http = _lazy.Value;
         }
 
         [HttpPost]
@@ -36,8 +36,8 @@ namespace Resource.ConsoleApplication.Controllers
                 var provider = new MultipartMemoryStreamProvider();
                 await Request.Content.ReadAsMultipartAsync(provider);
                 string folder=string.Empty;
-                string isHeadImg=string.Empty;
-                foreach (var item in provider.Contents)
+                string isHeadImg="0";
+                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
                 {
                     var filename = item.Headers.ContentDisposition.Name.Replace("\"", "");
                     if (filename.Equals("folder", StringComparison.CurrentCultureIgnoreCase)|| filename.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -51,7 +51,7 @@ namespace Resource.ConsoleApplication.Controllers
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
                         string excute = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = excute.Split(new char[] { '.' })[1];
+                        var fileExtesion = Path.GetExtension(excute).TrimStart('.');
                         using (var file = await item.ReadAsStreamAsync())
                         {
                             await Task.Run(() => FileOperator.UploadFileStream(file, folder + filename, fileExtesion, NotifyHandle, false, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", Convert.ToBoolean(Convert.ToInt16(isHeadImg)), "0"));
@@ -65,7 +65,7 @@ namespace Resource.ConsoleApplication.Controllers
             else
             {
                 HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return (message.Content as StringContent).ToString();
+                return await message.Content.ReadAsStringAsync();
             }
         }
 
@@ -77,7 +77,8 @@ namespace Resource.ConsoleApplication.Controllers
                 var provider = new MultipartMemoryStreamProvider();
                 var uploads = await Request.Content.ReadAsMultipartAsync(provider);
                 string folder = string.Empty;
-                foreach (var item in provider.Contents)
+                var keys = new List<string>();
+                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
                 {
                     var filenameStr= item.Headers.ContentDisposition.Name.Replace("\"", "");
                     if (filenameStr.Equals("folder", StringComparison.CurrentCultureIgnoreCase) || filenameStr.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -87,20 +88,21 @@ namespace Resource.ConsoleApplication.Controllers
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
                         string excute = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = excute.Split(new char[] { '.' })[1];
+                        var fileExtesion = Path.GetExtension(excute).TrimStart('.');
                         using (var file = await item.ReadAsStreamAsync())
                         {
                             await Task.Run(() => FileOperator.UploadFileStream(file, folder+filenameStr, fileExtesion, NotifyHandle, false, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", false, "0"));
                         }
+                        keys.Add(CallBack());
                     }
                 }
-                var model = CallBack();
+                var model = string.Join(",", keys);
                 return model;
             }
             else
             {
                 HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return (message.Content as StringContent).ToString();
+                return await message.Content.ReadAsStringAsync();
             }
         }
 
@@ -115,7 +117,7 @@ namespace Resource.ConsoleApplication.Controllers
                 Dictionary<string, string> list = new Dictionary<string, string>();
                 string folder = string.Empty;
                 string rotate=string.Empty;
-                foreach (var item in provider.Contents)
+                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
                 {
                     var name = item.Headers.ContentDisposition.Name.Replace("\"", "");
                     if (name.Equals("folder", StringComparison.CurrentCultureIgnoreCase)|| name.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -129,11 +131,11 @@ namespace Resource.ConsoleApplication.Controllers
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
                         string exc = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = exc.Split(new char[] { '.' })[1];
-                        var fileName = exc.Split(new char[] { '.' })[0];
+                        var fileExtesion = Path.GetExtension(exc).TrimStart('.');
+                        var fileName = Path.ChangeExtension(exc, null);
                         using (var file = await item.ReadAsStreamAsync())
                         {
-                            await Task.Run(() => FileOperator.UploadFileStream(file, fileName, fileExtesion, NotifyHandle, true, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", false, rotate));
+                            await Task.Run(() => FileOperator.UploadFileStream(file, folder + fileName, fileExtesion, NotifyHandle, true, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", false, rotate));
                         }
                     }
                 }
@@ -143,7 +145,7 @@ namespace Resource.ConsoleApplication.Controllers
             else
             {
                 HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return (message.Content as StringContent).ToString();
+                return await message.Content.ReadAsStringAsync();
             }
         }
 
@@ -159,7 +161,7 @@ namespace Resource.ConsoleApplication.Controllers
                 await Request.Content.ReadAsMultipartAsync(provider);
                 string folder = string.Empty;
                 string version = string.Empty;
-                foreach (var item in provider.Contents)
+                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
                 {
                     string filename = item.Headers.ContentDisposition.Name;
                     if (filename.Equals("folder", StringComparison.CurrentCultureIgnoreCase)|| filename.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -173,11 +175,11 @@ namespace Resource.ConsoleApplication.Controllers
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
                         string exc = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = exc.Split(new char[] { '.' })[1];
-                        var fileName = exc.Split(new char[] { '.' })[0];
+                        var fileExtesion = Path.GetExtension(exc).TrimStart('.');
+                        var fileName = Path.ChangeExtension(exc, null);
                         using (var file = await item.ReadAsStreamAsync())
                         {
-                            await Task.Run(() => FileOperator.PackageFileStream(file, fileName, fileExtesion, NotifyHandle, "http://packages.example/api/File/NotifyUrlResult"));
+                            await Task.Run(() => FileOperator.PackageFileStream(file, folder + fileName, fileExtesion, NotifyHandle, "http://packages.example/api/File/NotifyUrlResult"));
                         }
                     }
                 }
@@ -187,7 +189,7 @@ namespace Resource.ConsoleApplication.Controllers
             else
             {
                 HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return (message.Content as StringContent).ToString();
+                return await message.Content.ReadAsStringAsync();
             }
         }
         /// <summary>
@@ -329,8 +331,8 @@ namespace Resource.ConsoleApplication.Controllers
                     if (fileStr.Length >= 2)
                     {
                         string extensionStr = fileStr[fileStr.Length - 1];
-                        string fileNameStr = fileStr[fileStr.Length - 2];
-                        if (extensionStr == "jpeg" || extensionStr == "jpg" || extensionStr == "png" || extensionStr == "gif" || extensionStr == "bmp" || extensionStr == "mp4")
+                        string fileNameStr = Path.ChangeExtension(model.FileName, null);
+                        if (new[] { "jpeg", "jpg", "png", "gif", "bmp", "mp4" }.Contains(extensionStr, StringComparer.OrdinalIgnoreCase))
                         {
                             token = FileOperator.GetUploadToken(fileNameStr, extensionStr, model.isHeadImg);
                         }

@@ -26,16 +26,16 @@ namespace Resource.ConsoleApplication.Controllers
             try
             {
                 VarifyCodeHelper vchelper = new VarifyCodeHelper(4);
-                //清空字典里的数据
-                _cache.Clear();
+                //每个客户端一个键，由 cookie 带回
+                var key = ClientKey() ?? Guid.NewGuid().ToString("N");
                 //把验证码保存在字典中
-                if (_cache.ContainsKey("varifycode"))
+                if (_cache.ContainsKey(key))
                 {
-                    _cache["varifycode"] = vchelper.Text;
+                    _cache[key] = vchelper.Text;
                 }
                 else
                 {
-                    _cache.TryAdd("varifycode", vchelper.Text);
+                    _cache.TryAdd(key, vchelper.Text);
                 }
 
                 MemoryStream ms = vchelper.Create();
@@ -44,6 +44,7 @@ namespace Resource.ConsoleApplication.Controllers
                     Content = new ByteArrayContent(ms.ToArray())
                 };
                 result.Content.Headers.ContentType = new MediaTypeHeaderValue("image/jpg");
+                result.Headers.AddCookies(new[] { new CookieHeaderValue("varifycode", key) { Path = "/" } });
                 return result;
             }
 
@@ -57,12 +58,18 @@ namespace Resource.ConsoleApplication.Controllers
         [HttpGet]
         public bool CheckCode(string code)
         {
-
-            if (_cache.ContainsKey("varifycode"))
+            var key = ClientKey();
+            if (key != null && _cache.ContainsKey(key))
             {
-                return _cache["varifycode"].ToString() == (code?.Trim());
+                //验证码只能用一次
+                return _cache[key].ToString() == (code?.Trim()) && _cache.TryRemove(key, out _);
             }
             return false;
+        }
+
+        private string ClientKey()
+        {
+            return Request.Headers.GetCookies("varifycode").Select(c => c["varifycode"].Value).FirstOrDefault();
         }
 
 

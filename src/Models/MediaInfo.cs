@@ -11,7 +11,7 @@ namespace Resource.ConsoleApplication.Models
 
     public class MediaFormat
     {
-        public string duration { get; set; }
+        public double duration { get; set; }
     }
 
     public class MediaStream
