@@ -37,7 +37,7 @@ namespace Resource.ConsoleApplication.Controllers
                 await Request.Content.ReadAsMultipartAsync(provider);
                 string folder=string.Empty;
                 string isHeadImg="0";
-                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
+                foreach (var item in FieldsBeforeFiles(provider))
                 {
                     var filename = item.Headers.ContentDisposition.Name.Replace("\"", "");
                     if (filename.Equals("folder", StringComparison.CurrentCultureIgnoreCase)|| filename.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -78,7 +78,7 @@ namespace Resource.ConsoleApplication.Controllers
                 var uploads = await Request.Content.ReadAsMultipartAsync(provider);
                 string folder = string.Empty;
                 var keys = new List<string>();
-                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
+                foreach (var item in FieldsBeforeFiles(provider))
                 {
                     var filenameStr= item.Headers.ContentDisposition.Name.Replace("\"", "");
                     if (filenameStr.Equals("folder", StringComparison.CurrentCultureIgnoreCase) || filenameStr.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -117,7 +117,7 @@ namespace Resource.ConsoleApplication.Controllers
                 Dictionary<string, string> list = new Dictionary<string, string>();
                 string folder = string.Empty;
                 string rotate=string.Empty;
-                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
+                foreach (var item in FieldsBeforeFiles(provider))
                 {
                     var name = item.Headers.ContentDisposition.Name.Replace("\"", "");
                     if (name.Equals("folder", StringComparison.CurrentCultureIgnoreCase)|| name.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -161,7 +161,7 @@ namespace Resource.ConsoleApplication.Controllers
                 await Request.Content.ReadAsMultipartAsync(provider);
                 string folder = string.Empty;
                 string version = string.Empty;
-                foreach (var item in provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName)))
+                foreach (var item in FieldsBeforeFiles(provider))
                 {
                     string filename = item.Headers.ContentDisposition.Name;
                     if (filename.Equals("folder", StringComparison.CurrentCultureIgnoreCase)|| filename.Equals("\"folder\"", StringComparison.CurrentCultureIgnoreCase))
@@ -258,6 +258,11 @@ namespace Resource.ConsoleApplication.Controllers
         protected override string CallBack()
         {
             return base.CallBack();
+        }
+
+        private static IEnumerable<HttpContent> FieldsBeforeFiles(MultipartMemoryStreamProvider provider)
+        {
+            return provider.Contents.OrderBy(c => !string.IsNullOrEmpty(c.Headers.ContentDisposition.FileName));
         }
 
         private static bool IsStorageUrl(string url)
