@@ -50,11 +50,11 @@ namespace Resource.ConsoleApplication.Controllers
                     }
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
-                        string excute = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = Path.GetExtension(excute).TrimStart('.');
+                        string clientFileName = item.Headers.ContentDisposition.FileName.Replace("\"", "");
+                        var fileExtension = Path.GetExtension(clientFileName).TrimStart('.');
                         using (var file = await item.ReadAsStreamAsync())
                         {
-                            await Task.Run(() => FileOperator.UploadFileStream(file, folder + filename, fileExtesion, NotifyHandle, false, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", Convert.ToBoolean(Convert.ToInt16(isHeadImg)), "0"));
+                            await Task.Run(() => FileOperator.UploadFileStream(file, folder + filename, fileExtension, NotifyHandle, false, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", Convert.ToBoolean(Convert.ToInt16(isHeadImg)), "0"));
                         }
                     }
                 }
@@ -87,11 +87,11 @@ namespace Resource.ConsoleApplication.Controllers
                     }
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
-                        string excute = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = Path.GetExtension(excute).TrimStart('.');
+                        string clientFileName = item.Headers.ContentDisposition.FileName.Replace("\"", "");
+                        var fileExtension = Path.GetExtension(clientFileName).TrimStart('.');
                         using (var file = await item.ReadAsStreamAsync())
                         {
-                            await Task.Run(() => FileOperator.UploadFileStream(file, folder+filenameStr, fileExtesion, NotifyHandle, false, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", false, "0"));
+                            await Task.Run(() => FileOperator.UploadFileStream(file, folder+filenameStr, fileExtension, NotifyHandle, false, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", false, "0"));
                         }
                         keys.Add(CallBack());
                     }
@@ -130,12 +130,12 @@ namespace Resource.ConsoleApplication.Controllers
                     }
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
-                        string exc = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = Path.GetExtension(exc).TrimStart('.');
-                        var fileName = Path.ChangeExtension(exc, null);
+                        string clientFileName = item.Headers.ContentDisposition.FileName.Replace("\"", "");
+                        var fileExtension = Path.GetExtension(clientFileName).TrimStart('.');
+                        var fileName = Path.ChangeExtension(clientFileName, null);
                         using (var file = await item.ReadAsStreamAsync())
                         {
-                            await Task.Run(() => FileOperator.UploadFileStream(file, folder + fileName, fileExtesion, NotifyHandle, true, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", false, rotate));
+                            await Task.Run(() => FileOperator.UploadFileStream(file, folder + fileName, fileExtension, NotifyHandle, true, "vsample/jpg/ss/1/t/1/s/400x400", "http://files.example/api/File/NotifyUrlResult", false, rotate));
                         }
                     }
                 }
@@ -174,12 +174,12 @@ namespace Resource.ConsoleApplication.Controllers
                     }
                     if (!string.IsNullOrEmpty(item.Headers.ContentDisposition.FileName))
                     {
-                        string exc = item.Headers.ContentDisposition.FileName.Replace("\"", "");
-                        var fileExtesion = Path.GetExtension(exc).TrimStart('.');
-                        var fileName = Path.ChangeExtension(exc, null);
+                        string clientFileName = item.Headers.ContentDisposition.FileName.Replace("\"", "");
+                        var fileExtension = Path.GetExtension(clientFileName).TrimStart('.');
+                        var fileName = Path.ChangeExtension(clientFileName, null);
                         using (var file = await item.ReadAsStreamAsync())
                         {
-                            await Task.Run(() => FileOperator.PackageFileStream(file, folder + fileName, fileExtesion, NotifyHandle, "http://packages.example/api/File/NotifyUrlResult"));
+                            await Task.Run(() => FileOperator.PackageFileStream(file, folder + fileName, fileExtension, NotifyHandle, "http://packages.example/api/File/NotifyUrlResult"));
                         }
                     }
                 }
@@ -242,8 +242,8 @@ namespace Resource.ConsoleApplication.Controllers
         [HttpGet]
         public async Task<string> FileReName([FromUri]string originp, [FromUri]string newp)
         {
-            var isFail = await IsOpenFail(originp);
-            if (isFail)
+            var exists = await FileExists(originp);
+            if (exists)
             {
                 var result = await Common.FileOperator.FileRename(originp.Replace(GlobalInit.Domain, ""), newp);
                 if (result == true)
@@ -273,18 +273,18 @@ namespace Resource.ConsoleApplication.Controllers
                 && Uri.Compare(target, domain, UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
-        private async Task<bool> IsOpenFail(string avatar)
+        private async Task<bool> FileExists(string url)
         {
-            if (!IsStorageUrl(avatar))
+            if (!IsStorageUrl(url))
             {
                 return false;
             }
             try
             {
-                HttpResponseMessage response = await _http.GetAsync(avatar);
+                HttpResponseMessage response = await _http.GetAsync(url);
                 response.EnsureSuccessStatusCode();
-                string username = await response.Content.ReadAsStringAsync();
-                if (username.Contains("Document not found"))
+                string content = await response.Content.ReadAsStringAsync();
+                if (content.Contains("Document not found"))
                 {
                     return false;
                 }
