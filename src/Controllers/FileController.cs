@@ -206,7 +206,7 @@ namespace Resource.ConsoleApplication.Controllers
             response.EnsureSuccessStatusCode();
             var str = response.Content.ReadAsStringAsync().Result;
             var mi = JsonConvert.DeserializeObject<MediaInfo>(str);
-            var dur = Math.Floor(Convert.ToDouble(mi.Format.duration));
+            var dur = Math.Floor(mi.Format.duration);
             var metadata = new
             {
                 width = mi.Streams.FirstOrDefault().width,

@@ -62,7 +62,7 @@ namespace Resource.ConsoleApplication.Controllers
             if (key != null && _cache.ContainsKey(key))
             {
                 //验证码只能用一次
-                return _cache[key].ToString() == (code?.Trim()) && _cache.TryRemove(key, out _);
+                return _cache[key] == code?.Trim() && _cache.TryRemove(key, out _);
             }
             return false;
         }
