@@ -64,8 +64,7 @@ namespace Resource.ConsoleApplication.Controllers
             }
             else
             {
-                HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return await message.Content.ReadAsStringAsync();
+                return string.Empty;
             }
         }
 
@@ -101,8 +100,7 @@ namespace Resource.ConsoleApplication.Controllers
             }
             else
             {
-                HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return await message.Content.ReadAsStringAsync();
+                return string.Empty;
             }
         }
 
@@ -144,8 +142,7 @@ namespace Resource.ConsoleApplication.Controllers
             }
             else
             {
-                HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return await message.Content.ReadAsStringAsync();
+                return string.Empty;
             }
         }
 
@@ -188,8 +185,7 @@ namespace Resource.ConsoleApplication.Controllers
             }
             else
             {
-                HttpResponseMessage message = new HttpResponseMessage() { Content = new StringContent(string.Empty, Encoding.UTF8, "text/html") };
-                return await message.Content.ReadAsStringAsync();
+                return string.Empty;
             }
         }
         /// <summary>
