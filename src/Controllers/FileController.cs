@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Web.Http;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
